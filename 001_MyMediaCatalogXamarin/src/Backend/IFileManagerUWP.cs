@@ -2,7 +2,6 @@
  * UWP file service that saves CSV text and loads files as text or bytes, limited by file type
  * filters. It also copies backup files to and from an external location asynchronously.
  */
-using MyMediaCatalogXamarin.Db.Models;
 using System.Threading.Tasks;
 
 namespace MyMediaCatalogXamarin.Backend

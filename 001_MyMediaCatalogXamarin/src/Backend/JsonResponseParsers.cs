@@ -7,7 +7,7 @@
  * then build the Media. Every Media built here has media_id -1, and a response whose status field
  * reports failure raises an Exception carrying the service's reason text.
  */
-using CollectionKeeperProDatabase;
+using static MyMediaCatalogXamarin.Backend.CollectionKeeperProDatabase;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

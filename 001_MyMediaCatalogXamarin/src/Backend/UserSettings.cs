@@ -6,7 +6,6 @@
  * and asks the framework to save the properties. Application.Current must already exist before any
  * property is used, because both helpers read its Properties.
  */
-using MyMediaCatalogXamarin.Db.Models;
 using MyMediaCatalogXamarin.Themes;
 using System;
 using System.Collections.Generic;
@@ -49,7 +48,26 @@ namespace MyMediaCatalogXamarin.Backend
         /// into the properties on first read, so each default must be text the matching getter can
         /// parse.
         /// </summary>
-        private static Dictionary<string, string> DefaultValues { get; set; }
+        private static Dictionary<string, string> DefaultValues { get; set; } = new Dictionary<string, string>
+        {
+            { Identifiers.RegionDatabase, "" },
+            { Identifiers.ScanSource, LookupServiceAskMeTag },
+            { Identifiers.DropboxApiToken, "" },
+            { Identifiers.DropboxLatestContentHash, "" },
+            { Identifiers.DropboxBackupFileTimestamp, DateTime.MinValue.ToString() },
+            { Identifiers.DropboxCheckForUpdatesOnStart, false.ToString() },
+            { Identifiers.DropboxRefreshToken, "" },
+            { Identifiers.DropboxUserId, "" },
+            { Identifiers.ScanCountDate, "" },
+            { Identifiers.ScanCountTotalToday, "0" },
+            { Identifiers.ScanCountTotalAllTime, "0" },
+            { Identifiers.PaidScansRemaining, "0" },
+            { Identifiers.PaidScansExpirationTimestamp, DateTime.MinValue.ToString() },
+            { Identifiers.DatabaseLastUpdateTimestamp, DateTime.MinValue.ToString() },
+            { Identifiers.LastDisplayedStartupMessageId, "0" },
+            { Identifiers.ColorTheme, ThemeEnum.Default.ToString() },
+            { Identifiers.ContinuousScan, false.ToString() },
+        };
 
         public static string RegionDatabase { get => Get(Identifiers.RegionDatabase); set => Set(Identifiers.RegionDatabase, value); }
         public static string ScanSource { get => Get(Identifiers.ScanSource); set => Set(Identifiers.ScanSource, value); }

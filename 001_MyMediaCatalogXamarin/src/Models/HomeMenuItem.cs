@@ -12,7 +12,11 @@ namespace MyMediaCatalogXamarin.Models
         Music,
         Other,
         Search,
-        About
+        About,
+        Catalogs,
+        Settings,
+        HelpPage,
+        MakeQRCodeForWebsite
     }
 
     public class HomeMenuItem

@@ -10,6 +10,7 @@ using System.ComponentModel;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Xamarin.Essentials;
+using MyMediaCatalogXamarin.Models;
 
 namespace MyMediaCatalogXamarin.Views
 {

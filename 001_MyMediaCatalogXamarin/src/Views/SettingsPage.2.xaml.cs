@@ -1,17 +1,8 @@
 /*
- * Builds the settings screen entirely in code and keeps its switches and pickers in step with
- * string app settings. The constructor first builds the styles, controls and overlays, then
- * GetSettings reads the stored values into the controls, and the change handlers write each new
- * choice back under the same key. Switches are stored as the text True or False, and picker
- * choices as the name of the chosen entry, with index 0 meaning no stored choice. Each step wraps
- * its exception with the page and method name and hands it to ExceptionHelper.
+ * Builds the settings screen entirely in code: the styles, controls and overlays that the
+ * constructor and handlers in SettingsPage.xaml.cs fill and use.
  */
-using MyMediaCatalogXamarin.Enums;
-using MyMediaCatalogXamarin.ExceptionHandler;
 using System;
-using System.Collections.Generic;
-using System.Diagnostics;
-using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -21,7 +12,7 @@ namespace MyMediaCatalogXamarin.Views
 	public partial class SettingsPage : ContentPage
 	{
         /// <summary>
-        /// Created in InitializeComponent and used by GetSettings and the handlers, so they stay
+        /// Created in InitializeComponent and used by the constructor and the handlers, so they stay
         /// null until it has run.
         /// </summary>
         private Xamarin.Forms.Switch CheckForUpdatesOnStart;
@@ -31,23 +22,6 @@ namespace MyMediaCatalogXamarin.Views
         private ContentView PleaseWaitContentView;
         private ContentView ProgressContentView;
         private ProgressBar ProgressContentViewProgressBar;
-
-		public SettingsPage()
-		{
-			try
-			{
-
-				// Must run before GetSettings, which reads and sets the controls this creates.
-				InitializeComponent();
-				GetSettings();
-
-			}
-			catch (Exception ex)
-			{
-				Exception wex = new Exception("Exception occurred in SettingsPage : SettingsPage", ex);
-				ExceptionHelper.ProcessException(ref wex);
-			}
-		}
 
         /// <summary>
         /// Registers the page styles before building any control, because CreateLabel,
@@ -184,6 +158,11 @@ namespace MyMediaCatalogXamarin.Views
             settingsLayout.Children.Add(CreateLabel("Import a CSV file from local storage into your media database.", "SettingLabelDetail"));
             settingsLayout.Children.Add(CreateSettingButton("Import CSV", BtnImportCsv_Click));
 
+            settingsLayout.Children.Add(CreateSeparator());
+
+            settingsLayout.Children.Add(CreateLabel("Subscription", "SettingLabelTitle"));
+            settingsLayout.Children.Add(CreateSettingButton("Learn More", BtnSubscriptionLearnMore_Click));
+
             ScrollView scrollView = new ScrollView { Content = settingsLayout };
 
             PleaseWaitContentView = new ContentView
@@ -234,121 +213,6 @@ namespace MyMediaCatalogXamarin.Views
         private BoxView CreateSeparator()
         {
             return new BoxView { Style = (Style)Resources["Separator"] };
-        }
-
-        private async void ContinuousScan_Toggled(object sender, ToggledEventArgs e)
-        {
-            try
-            {
-                // Stored as text; GetSettings counts only the exact text True as on, so a missing
-                // value reads as off.
-                Plugin.Settings.CrossSettings.Current.AddOrUpdateValue("ContinuousScan", e.Value ? "True" : "False");
-            }
-            catch (Exception ex)
-            {
-                Exception wex = new Exception("Exception occurred in SettingsPage : ContinuousScan_Toggled", ex);
-                ExceptionHelper.ProcessException(ref wex);
-            }
-        }
-
-        private async void CheckForUpdatesOnStart_Toggled(object sender, ToggledEventArgs e)
-        {
-            try
-            {
-                Plugin.Settings.CrossSettings.Current.AddOrUpdateValue("CheckForUpdatesOnStart", e.Value ? "True" : "False");
-            }
-            catch (Exception ex)
-            {
-                Exception wex = new Exception("Exception occurred in SettingsPage : CheckForUpdatesOnStart_Toggled", ex);
-                ExceptionHelper.ProcessException(ref wex);
-            }
-        }
-
-        private async void DatabaseOverride_SelectedIndexChanged(object sender, EventArgs e)
-        {
-
-            try
-            {
-                // Index 0 is the no-choice slot and -1 means nothing is selected; neither stores
-                // anything, so an earlier choice stays. Index n stores list item n-1, so index 2
-                // stores OpenMLOL.
-                if (DatabaseOverride.SelectedIndex > 0)
-                {
-                    // Must hold the same names in the same order as GetSettings, which maps stored
-                    // names back to indexes.
-                    List<string> dbs = new List<string>() { "Upcitemdb.com", "OpenMLOL", "Cddvdgratis.nl" };
-                    Plugin.Settings.CrossSettings.Current.AddOrUpdateValue("DatabaseOverride", dbs[DatabaseOverride.SelectedIndex - 1]);
-                }
-            }
-            catch (Exception ex)
-            {
-                Exception wex = new Exception("Exception occurred in SettingsPage : DatabaseOverride_SelectedIndexChanged", ex);
-                ExceptionHelper.ProcessException(ref wex);
-            }
-
-        }
-        private async void ColorTheme_SelectedIndexChanged(object sender, EventArgs e)
-        {
-
-            try
-            {
-                if (ColorTheme.SelectedIndex > 0)
-                {
-                    // Same order as the theme list in GetSettings; index 1 stores Cyanic.
-                    List<string> dbs = new List<string>() { "Cyanic", "Salmon", "Amaranthine"};
-                    Plugin.Settings.CrossSettings.Current.AddOrUpdateValue("ColorTheme", dbs[ColorTheme.SelectedIndex - 1]);
-                }
-            }
-            catch (Exception ex)
-            {
-                Exception wex = new Exception("Exception occurred in SettingsPage : ColorTheme_SelectedIndexChanged", ex);
-                ExceptionHelper.ProcessException(ref wex);
-            }
-
-        }
-
-        private void ContentPage_Appearing(object sender, EventArgs e)
-        {
-            try
-            {
-                // On platforms other than Android, both overlays are hidden each time the page
-                // appears.
-                if (!App.IsRunningOnAndroid())
-                {
-                    PleaseWaitContentView.IsVisible = false;
-                    ProgressContentView.IsVisible = false;
-                }
-
-            }
-            catch (Exception ex)
-            {
-                Exception wex = new Exception("Exception occurred in SettingsPage : ContentPage_Appearing", ex);
-                ExceptionHelper.ProcessException(ref wex);
-            }
-        }
-
-        private void GetSettings()
-        {
-            try
-            {
-                // Changing IsToggled here raises Toggled, which writes the same text back to the
-                // setting.
-                CheckForUpdatesOnStart.IsToggled = Plugin.Settings.CrossSettings.Current.GetValueOrDefault("CheckForUpdatesOnStart", "") == "True";
-                ContinuousScan.IsToggled = Plugin.Settings.CrossSettings.Current.GetValueOrDefault("ContinuousScan", "") == "True";
-                string databaseOverride = Plugin.Settings.CrossSettings.Current.GetValueOrDefault("DatabaseOverride", "");
-                List<string> dbs = new List<string>() { "Upcitemdb.com", "OpenMLOL", "Cddvdgratis.nl" };
-                // FindIndex gives -1 for an unknown or empty name, which becomes 0, the no-choice
-                // slot. A stored OpenMLOL gives 1 + 1 = 2.
-                DatabaseOverride.SelectedIndex = dbs.FindIndex(x => x == databaseOverride) + 1;
-                string colorTheme = Plugin.Settings.CrossSettings.Current.GetValueOrDefault("ColorTheme", "");
-                List<string> colorThemes = new List<string>() { "Cyanic", "Salmon", "Amaranthine"};
-                ColorTheme.SelectedIndex = colorThemes.FindIndex(x => x == colorTheme) + 1;
-            }
-            catch (Exception ex)
-            {
-                Exception wex = new Exception("Exception occurred in SettingsPage : GetSettings", ex);
-                ExceptionHelper.ProcessException(ref wex);
-            }
         }
     }
 }
