@@ -8,7 +8,6 @@ using Xamarin.Forms.Xaml;
 
 namespace MyMediaCatalogXamarin.Views
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class SettingsPage : ContentPage
 	{
         /// <summary>

@@ -9,7 +9,6 @@ using Xamarin.Forms.Xaml;
 
 namespace MyMediaCatalogXamarin.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SettingsPage : ContentPage
     {
         public enum StartActions
