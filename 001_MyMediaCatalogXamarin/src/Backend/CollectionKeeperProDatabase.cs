@@ -52,6 +52,7 @@ namespace MyMediaCatalogXamarin.Backend
         public class MediaWithCatalog : Media
         {
             public int? catalog_id { get; set; }
+            public string catalog_name { get; set; }
         }
 
         [Table("catalog")]
@@ -95,14 +96,23 @@ namespace MyMediaCatalogXamarin.Backend
         public CollectionKeeperProDatabase(string databasePath = null)
         {
             _db = new SQLiteConnection(databasePath ?? DatabasePath);
-            _db.CreateTable<Media>();
-            _db.CreateTable<CatalogRecord>();
-            _db.CreateTable<CatalogMedia>();
-            _db.CreateTable<CustomFieldName>();
-            if (_db.Table<CustomFieldName>().Count() == 0)
+            try
             {
-                for (int i = 1; i <= 3; i++)
-                    _db.Insert(new CustomFieldName { field_id = i, field_name = "Custom Field " + i });
+                _db.CreateTable<Media>();
+                _db.CreateTable<CatalogRecord>();
+                _db.CreateTable<CatalogMedia>();
+                _db.CreateTable<CustomFieldName>();
+                if (_db.Table<CustomFieldName>().Count() == 0)
+                {
+                    for (int i = 1; i <= 3; i++)
+                        _db.Insert(new CustomFieldName { field_id = i, field_name = "Custom Field " + i });
+                }
+            }
+            catch
+            {
+                // A file that is not a database (a bad restore) must not stay open.
+                _db.Dispose();
+                throw;
             }
         }
 
@@ -146,11 +156,11 @@ namespace MyMediaCatalogXamarin.Backend
             });
         }
 
-        private const string MediaWithCatalogSelect = "SELECT m.media_id, m.display_name, m.title, m.author, m.artist, m.starring, m.platform, m.release_date, m.genre, m.url, m.notes, m.date_acquired, m.acquired_status, m.on_loan, m.on_loan_to_from, m.consumed, m.consumed_date, m.barcode, m.asin, m.custom_field_1, m.custom_field_2, m.custom_field_3, m.media_type, m.image_hyperlink, cm.catalog_id FROM media m JOIN catalog_media cm ON cm.media_id = m.media_id";
+        private const string MediaWithCatalogSelect = "SELECT m.media_id, m.display_name, m.title, m.author, m.artist, m.starring, m.platform, m.release_date, m.genre, m.url, m.notes, m.date_acquired, m.acquired_status, m.on_loan, m.on_loan_to_from, m.consumed, m.consumed_date, m.barcode, m.asin, m.custom_field_1, m.custom_field_2, m.custom_field_3, m.media_type, m.image_hyperlink, cm.catalog_id, c.catalog_name FROM media m JOIN catalog_media cm ON cm.media_id = m.media_id JOIN catalog c ON c.catalog_id = cm.catalog_id";
 
         /// <summary>
-        /// The items of one catalog, or of every catalog when catalogId is null, without their
-        /// images, which are read on demand through GetImageForMediaAsync.
+        /// The items of one catalog, or of every catalog when catalogId is null, with their catalog's
+        /// id and name but without their images, which are read on demand through GetImageForMediaAsync.
         /// </summary>
         public async Task<List<MediaWithCatalog>> GetMediaListAsync(int? catalogId = null)
         {
@@ -173,8 +183,10 @@ namespace MyMediaCatalogXamarin.Backend
                 return new List<MediaWithCatalog>();
 
             var args = new List<object>();
-            var where = "(" + string.Join(" OR ", columns.Select(c => c + " LIKE ?")) + ")";
-            args.AddRange(columns.Select(c => (object)("%" + searchFor + "%")));
+            // The text matches literally: LIKE wildcards in it are escaped.
+            var pattern = "%" + searchFor.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%";
+            var where = "(" + string.Join(" OR ", columns.Select(c => c + " LIKE ? ESCAPE '\\'")) + ")";
+            args.AddRange(columns.Select(c => (object)pattern));
             if (catalogId != null)
             {
                 where += " AND cm.catalog_id = ?";

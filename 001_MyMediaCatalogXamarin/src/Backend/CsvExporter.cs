@@ -1,6 +1,7 @@
 /*
  * Writes media records as CSV text: a header row of column names, then one row per item, each value
- * quoted when it holds a comma, quote or line break, with inner quotes doubled.
+ * quoted when it holds a comma, quote or line break, with inner quotes doubled. The first column is
+ * the item's catalog name (GetMediaListAsync fills it), which CsvImporter files the item under.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -14,16 +15,11 @@ namespace MyMediaCatalogXamarin.Backend
 
         public static string GenerateCSVFileString(List<CollectionKeeperProDatabase.MediaWithCatalog> mediaList)
         {
-            Dictionary<int, string> catalogNames;
-            using (var db = new CollectionKeeperProDatabase())
-                catalogNames = AsyncHelpers.RunSync(() => db.GetCatalogsAsync()).ToDictionary(x => x.catalog_id, x => x.catalog_name);
-
             var csv = new StringBuilder();
             csv.AppendLine(string.Join(",", Columns));
             foreach (var m in mediaList)
             {
-                var catalogName = m.catalog_id.HasValue && catalogNames.TryGetValue(m.catalog_id.Value, out var name) ? name : "";
-                var values = new object[] { catalogName, m.display_name, m.title, m.media_type, m.author, m.artist, m.starring, m.platform, m.release_date, m.genre, m.url, m.notes, m.date_acquired, m.acquired_status, m.on_loan, m.on_loan_to_from, m.consumed, m.consumed_date, m.barcode, m.asin, m.custom_field_1, m.custom_field_2, m.custom_field_3, m.image_hyperlink };
+                var values = new object[] { m.catalog_name, m.display_name, m.title, m.media_type, m.author, m.artist, m.starring, m.platform, m.release_date, m.genre, m.url, m.notes, m.date_acquired, m.acquired_status, m.on_loan, m.on_loan_to_from, m.consumed, m.consumed_date, m.barcode, m.asin, m.custom_field_1, m.custom_field_2, m.custom_field_3, m.image_hyperlink };
                 csv.AppendLine(string.Join(",", values.Select(v => Quote(v?.ToString() ?? ""))));
             }
             return csv.ToString();

@@ -1,7 +1,7 @@
 /*
  * Reads CSV text in the layout CsvExporter writes (a header row naming the columns) and inserts
  * each row as a media item into the catalog its catalog_name column names, creating catalogs that
- * don't exist yet. Rows without a catalog name go to an "Imported" catalog.
+ * don't exist yet. Rows without a catalog name go to an "Imported" catalog; empty values are stored as null.
  */
 using System;
 using System.Collections.Generic;
@@ -30,7 +30,7 @@ namespace MyMediaCatalogXamarin.Backend
                     string Field(string column)
                     {
                         var index = header.IndexOf(column);
-                        return index >= 0 && index < row.Count ? row[index] : null;
+                        return index >= 0 && index < row.Count && row[index] != "" ? row[index] : null;
                     }
                     var catalogName = string.IsNullOrWhiteSpace(Field("catalog_name")) ? "Imported" : Field("catalog_name");
                     if (!catalogs.TryGetValue(catalogName, out var catalogId))
@@ -74,7 +74,7 @@ namespace MyMediaCatalogXamarin.Backend
 
         /// <summary>
         /// Splits CSV text into rows of values; quoted values may hold commas, doubled quotes and
-        /// line breaks.
+        /// line breaks. A quote inside an unquoted value is kept as text.
         /// </summary>
         private static List<List<string>> ReadRows(TextReader reader)
         {
@@ -92,7 +92,7 @@ namespace MyMediaCatalogXamarin.Backend
                     else if (c == '"') quoted = false;
                     else value.Append(c);
                 }
-                else if (c == '"') quoted = true;
+                else if (c == '"' && value.Length == 0) quoted = true;
                 else if (c == ',') { row.Add(value.ToString()); value.Clear(); }
                 else if (c == '\n' || c == '\r')
                 {
