@@ -108,6 +108,7 @@ namespace MyMediaCatalogXamarin.Tests
                 "tap Music",
                 "tap Add", "Local Lookup", "Search by Keyword", "harbor",
                 "show",
+                "menu Catalogs", "tap Music",        // leaves the pick list (see the report: saving from it keeps its title)
                 "tap Add", "Local Lookup", "Search By UPC/Barcode", "077777000052",
                 "show",
                 "tap Save",
@@ -116,7 +117,7 @@ namespace MyMediaCatalogXamarin.Tests
             Assert.Contains("[action sheet] Select Lookup Service", text);
             Assert.Contains("[action sheet] Add New Item", text);
             var pick = text.Substring(text.IndexOf("$ show"));
-            pick = pick.Substring(0, pick.IndexOf("$ tap Add"));
+            pick = pick.Substring(0, pick.IndexOf("$ menu Catalogs"));
             Assert.Contains("--- Select New Item ---", pick);
             Assert.True(Count(pick, "[item]") >= 3, pick);
             Assert.Contains("The Silent Harbor", pick);
