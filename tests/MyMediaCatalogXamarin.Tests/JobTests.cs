@@ -1,75 +1,16 @@
-// Runs the text host (stubs/Host) in this process on typed scripts against the lookup server
-// (stubs/LookupServer, started here on a free port), one test per job path of PLAN.md "The jobs":
-// start and menu, keyword and UPC lookups, Dropbox sign-in/backup/sync, catalog export and delete.
+// Runs the text host on typed scripts (HostScript) against the lookup server, one test per job
+// path of PLAN.md "The jobs": start and menu, keyword and UPC lookups, Dropbox sign-in/backup/sync, catalog export and delete.
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Xunit;
+using static MyMediaCatalogXamarin.Tests.HostScript;
 
 namespace MyMediaCatalogXamarin.Tests
 {
     public class JobTests
     {
-        static readonly string Base = StartServer();
-
-        static string StartServer()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            LookupServer.Start(port);
-            return $"http://localhost:{port}";
-        }
-
-        /// <summary>Feeds the host one line at a time; a step may look at what the host printed so far.</summary>
-        sealed class ScriptReader : TextReader
-        {
-            readonly Func<string>[] _steps;
-            int _next;
-            public ScriptReader(Func<string>[] steps) { _steps = steps; }
-            public override string ReadLine() => _next < _steps.Length ? _steps[_next++]() : null;
-        }
-
-        /// <summary>What the running host has printed so far (for steps that read it).</summary>
-        static StringWriter _output;
-
-        static string Temp(string prefix) => Directory.CreateTempSubdirectory(prefix).FullName;
-
-        /// <summary>Runs one start of the host on the data and Dropbox folders; a step is a line or a Func giving one.</summary>
-        static string Run(string data, string dropbox, params object[] steps)
-        {
-            var output = _output = new StringWriter();
-            var (oldIn, oldOut) = (Console.In, Console.Out);
-            try
-            {
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
-                Environment.SetEnvironmentVariable("DROPBOX_FOLDER", dropbox);
-                Environment.SetEnvironmentVariable("PHONEHOME_URL", Base + "/phonehome");
-                Host.HostPlatform.EchoInput = true;
-                Console.SetOut(output);
-                Console.SetIn(new ScriptReader(steps.Select(s => s as Func<string> ?? (() => (string)s)).ToArray()));
-                Assert.Equal(0, Host.Program.Main(Array.Empty<string>()));
-            }
-            finally
-            {
-                Console.SetIn(oldIn);
-                Console.SetOut(oldOut);
-                foreach (var v in new[] { "XDG_DATA_HOME", "DROPBOX_FOLDER", "PHONEHOME_URL" })
-                    Environment.SetEnvironmentVariable(v, null);
-            }
-            var text = output.ToString();
-            Assert.DoesNotContain("[unhandled exception]", text);
-            Assert.DoesNotContain("[error]", text);
-            return text;
-        }
-
-        /// <summary>The text from the last "--- page ---" listing on.</summary>
-        static string LastShow(string text) => text.Substring(text.LastIndexOf("\n--- ") + 1);
-
         static int Count(string text, string what) => Regex.Matches(text, Regex.Escape(what)).Count;
 
         /// <summary>Steps that dismiss the first start's message and add a catalog on the Catalogs page.</summary>
@@ -77,7 +18,7 @@ namespace MyMediaCatalogXamarin.Tests
 
         /// <summary>Taps the modify button of the first catalog tile, from the last show.</summary>
         static string TapTileButton() =>
-            "tap " + LastShow(_output.ToString()).Split('\n').First(l => l.Contains("[button] [icon")).Trim().Split('.')[0];
+            "tap " + LastShow(Output.ToString()).Split('\n').First(l => l.Contains("[button] [icon")).Trim().Split('.')[0];
 
         [Fact]
         public void StartShowsTheMessageOnceAndMenuOpensAboutAndHelp()
@@ -138,10 +79,10 @@ namespace MyMediaCatalogXamarin.Tests
         public void DropboxSignInBackupThenStartupSyncOffersTheNewerBackup()
         {
             var (data, dropbox) = (Temp("job-sync-"), Temp("job-dbx-"));
-            string State() => Regex.Matches(_output.ToString(), @"[?&]state=([0-9A-Za-z]+)").Last().Groups[1].Value;
+            string State() => Regex.Matches(Output.ToString(), @"[?&]state=([0-9A-Za-z]+)").Last().Groups[1].Value;
             string Switch() // the switch after the "Sync Database On Startup" label, from the last show
             {
-                var lines = LastShow(_output.ToString()).Split('\n');
+                var lines = LastShow(Output.ToString()).Split('\n');
                 int i = Array.FindIndex(lines, l => l.Contains("[label] Sync Database On Startup"));
                 return "toggle " + lines.Skip(i).First(l => l.Contains("[switch]")).Trim().Split('.')[0];
             }

@@ -1,36 +1,18 @@
 // The start path's service stacks and item lookups, through the app's own code, against the lookup
-// server (stubs/LookupServer) run in this process on a free port.
+// server (stubs/LookupServer) that HostScript runs in this process.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using MyMediaCatalogXamarin.Backend;
 using Xunit;
+using static MyMediaCatalogXamarin.Tests.HostScript;
 using static MyMediaCatalogXamarin.Backend.ItemDetailGatherer;
 
 namespace MyMediaCatalogXamarin.Tests
 {
     public class LookupTests
     {
-        static readonly string Base = Start(FreePort());
-
-        static string Start(int port)
-        {
-            LookupServer.Start(port);
-            return $"http://localhost:{port}";
-        }
-
-        static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
         static async Task Served()
         {
             Constants.PhoneHomeUrl = Base + "/phonehome";
