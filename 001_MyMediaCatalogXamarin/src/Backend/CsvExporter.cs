@@ -11,6 +11,9 @@ namespace MyMediaCatalogXamarin.Backend
 {
     public static class CsvExporter
     {
+        /// <summary>
+        /// The row's property names, in column order; CsvImporter reads the same names back.
+        /// </summary>
         public static readonly string[] Columns = { "catalog_name", "display_name", "title", "media_type", "author", "artist", "starring", "platform", "release_date", "genre", "url", "notes", "date_acquired", "acquired_status", "on_loan", "on_loan_to_from", "consumed", "consumed_date", "barcode", "asin", "custom_field_1", "custom_field_2", "custom_field_3", "image_hyperlink" };
 
         public static string GenerateCSVFileString(List<CollectionKeeperProDatabase.MediaWithCatalog> mediaList)
@@ -19,8 +22,7 @@ namespace MyMediaCatalogXamarin.Backend
             csv.AppendLine(string.Join(",", Columns));
             foreach (var m in mediaList)
             {
-                var values = new object[] { m.catalog_name, m.display_name, m.title, m.media_type, m.author, m.artist, m.starring, m.platform, m.release_date, m.genre, m.url, m.notes, m.date_acquired, m.acquired_status, m.on_loan, m.on_loan_to_from, m.consumed, m.consumed_date, m.barcode, m.asin, m.custom_field_1, m.custom_field_2, m.custom_field_3, m.image_hyperlink };
-                csv.AppendLine(string.Join(",", values.Select(v => Quote(v?.ToString() ?? ""))));
+                csv.AppendLine(string.Join(",", Columns.Select(c => Quote(typeof(CollectionKeeperProDatabase.MediaWithCatalog).GetProperty(c).GetValue(m)?.ToString() ?? ""))));
             }
             return csv.ToString();
         }

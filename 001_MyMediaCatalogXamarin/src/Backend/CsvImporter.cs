@@ -39,32 +39,14 @@ namespace MyMediaCatalogXamarin.Backend
                         catalogs[catalogName] = catalogId;
                         catalogsInserted++;
                     }
-                    var media = new CollectionKeeperProDatabase.Media
+                    var media = new CollectionKeeperProDatabase.Media();
+                    foreach (var column in CsvExporter.Columns.Where(c => c != "catalog_name"))
                     {
-                        display_name = Field("display_name") ?? Field("title"),
-                        title = Field("title"),
-                        media_type = Field("media_type"),
-                        author = Field("author"),
-                        artist = Field("artist"),
-                        starring = Field("starring"),
-                        platform = Field("platform"),
-                        release_date = Field("release_date"),
-                        genre = Field("genre"),
-                        url = Field("url"),
-                        notes = Field("notes"),
-                        date_acquired = Field("date_acquired"),
-                        acquired_status = Field("acquired_status"),
-                        on_loan = bool.TryParse(Field("on_loan"), out var onLoan) && onLoan,
-                        on_loan_to_from = Field("on_loan_to_from"),
-                        consumed = bool.TryParse(Field("consumed"), out var consumed) && consumed,
-                        consumed_date = Field("consumed_date"),
-                        barcode = Field("barcode"),
-                        asin = Field("asin"),
-                        custom_field_1 = Field("custom_field_1"),
-                        custom_field_2 = Field("custom_field_2"),
-                        custom_field_3 = Field("custom_field_3"),
-                        image_hyperlink = Field("image_hyperlink"),
-                    };
+                        var property = typeof(CollectionKeeperProDatabase.Media).GetProperty(column);
+                        var value = Field(column);
+                        property.SetValue(media, property.PropertyType == typeof(bool) ? (object)(bool.TryParse(value, out var flag) && flag) : value);
+                    }
+                    media.display_name = media.display_name ?? media.title;
                     await db.InsertMediaAsync(media, catalogId);
                     itemsInserted++;
                 }
