@@ -134,7 +134,8 @@ namespace Dropbox.Api.Files
                 {
                     Name = info.Name,
                     PathDisplay = "/" + info.Name,
-                    ServerModified = info.LastWriteTimeUtc,
+                    // Dropbox reports server_modified in whole seconds (UTC).
+                    ServerModified = new DateTime(info.LastWriteTimeUtc.Ticks - info.LastWriteTimeUtc.Ticks % TimeSpan.TicksPerSecond, DateTimeKind.Utc),
                     Size = (ulong)info.Length,
                     ContentHash = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant()
                 };

@@ -1,10 +1,11 @@
 /*
  * Stand-in for the media plugin's gallery: it asks the console for an image path (empty = cancel)
- * and returns that file.
+ * and returns that file, scaled with SkiaSharp to the MaxWidthHeight that the options ask for.
  */
 using System;
 using System.IO;
 using System.Threading.Tasks;
+using SkiaSharp;
 
 namespace Plugin.Media.Abstractions
 {
@@ -38,7 +39,29 @@ namespace Plugin.Media
         {
             Console.WriteLine("[gallery] Path of the photo to pick (empty = cancel):");
             var path = Console.ReadLine()?.Trim();
-            return Task.FromResult(string.IsNullOrEmpty(path) ? null : new MediaFile(path));
+            return string.IsNullOrEmpty(path) ? Task.FromResult<MediaFile>(null) : Task.Run(() => Scale(path, options));
+        }
+
+        /// <summary>
+        /// A copy of the photo whose longer side is at most MaxWidthHeight, encoded at the
+        /// CompressionQuality; a photo already within that size is returned as it is.
+        /// </summary>
+        static MediaFile Scale(string path, PickMediaOptions options)
+        {
+            if (options?.PhotoSize != PhotoSize.MaxWidthHeight || !(options.MaxWidthHeight is int max))
+                return new MediaFile(path);
+            using var bitmap = SKBitmap.Decode(path) ?? throw new IOException("Not a photo: " + path);
+            int longer = Math.Max(bitmap.Width, bitmap.Height);
+            if (longer <= max)
+                return new MediaFile(path);
+            var size = new SKImageInfo(Math.Max(1, bitmap.Width * max / longer), Math.Max(1, bitmap.Height * max / longer));
+            using var scaled = bitmap.Resize(size, new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear));
+            using var image = SKImage.FromBitmap(scaled);
+            bool alpha = bitmap.AlphaType != SKAlphaType.Opaque;
+            using var data = image.Encode(alpha ? SKEncodedImageFormat.Png : SKEncodedImageFormat.Jpeg, options.CompressionQuality);
+            var copy = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + (alpha ? ".png" : ".jpg"));
+            File.WriteAllBytes(copy, data.ToArray());
+            return new MediaFile(copy);
         }
     }
 

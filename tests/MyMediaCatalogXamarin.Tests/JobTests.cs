@@ -1,9 +1,11 @@
 // Runs the text host on typed scripts (HostScript) against the lookup server, one test per job
-// path of PLAN.md "The jobs": start and menu, keyword and UPC lookups, Dropbox sign-in/backup/sync, catalog export and delete.
+// path of PLAN.md "The jobs": start and menu, keyword and UPC lookups, Dropbox sign-in/backup/sync, catalog export and delete,
+// a catalog image from the gallery.
 using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using SkiaSharp;
 using Xunit;
 using static MyMediaCatalogXamarin.Tests.HostScript;
 
@@ -76,7 +78,7 @@ namespace MyMediaCatalogXamarin.Tests
         }
 
         [Fact]
-        public void DropboxSignInBackupThenStartupSyncOffersTheNewerBackup()
+        public void DropboxSignInBackupThenStartupSyncOffersOnlyANewerBackup()
         {
             var (data, dropbox) = (Temp("job-sync-"), Temp("job-dbx-"));
             string State() => Regex.Matches(Output.ToString(), @"[?&]state=([0-9A-Za-z]+)").Last().Groups[1].Value;
@@ -102,6 +104,7 @@ namespace MyMediaCatalogXamarin.Tests
             Assert.Contains("Dropbox Login Successful!", first);
             Assert.Contains("Database Backup Complete to Dropbox!", first);
             Assert.Matches(@"Sync Database On Startup\s*\n\s*\d+\. \[switch\] on", LastShow(first));
+            Assert.DoesNotContain("[alert]", Run(data, dropbox, "show"));   // the backup just made is not newer
             var backups = Directory.GetFiles(dropbox, "*", SearchOption.AllDirectories);
             Assert.NotEmpty(backups);
             foreach (var f in backups)
@@ -111,6 +114,22 @@ namespace MyMediaCatalogXamarin.Tests
             Assert.Contains("[alert] Catalog Update Available", second);
             Assert.DoesNotContain("Sync Conflict", second);
             Assert.DoesNotContain("[alert] Dropbox Login", second);
+        }
+
+        [Fact]
+        public void GalleryImageIsStoredScaledToTheTileSize()
+        {
+            var data = Temp("job-image-");
+            var photo = Path.Combine(data, "photo.png");
+            using (var bitmap = new SKBitmap(600, 400))
+            using (var png = bitmap.Encode(SKEncodedImageFormat.Png, 100))
+                File.WriteAllBytes(photo, png.ToArray());
+            var text = Run(data, Temp("job-dbx-"), AddCatalog.Concat(new object[]
+                { "show", (Func<string>)TapTileButton, "Change Image", "Choose from Gallery", photo }).ToArray());
+            Assert.DoesNotContain("Error changing image!", text);
+            using var db = new SQLite.SQLiteConnection(Directory.GetFiles(data, "*.db3", SearchOption.AllDirectories).Single());
+            using var stored = SKBitmap.Decode(db.ExecuteScalar<byte[]>("select catalog_image from catalog"));
+            Assert.Equal((250, 166), (stored.Width, stored.Height));
         }
 
         [Fact]
