@@ -18,12 +18,13 @@ namespace Plugin.Media.Abstractions
         public int CompressionQuality { get; set; } = 100;
     }
 
-    public class MediaFile
+    public class MediaFile : IDisposable
     {
         public MediaFile(string path) { Path = path; }
         public string Path { get; }
         public Stream GetStream() => File.OpenRead(Path);
         public Stream GetStreamWithImageRotatedForExternalStorage() => GetStream();
+        public void Dispose() { }
     }
 }
 

@@ -2,6 +2,7 @@
 // path of PLAN.md "The jobs": start and menu, keyword and UPC lookups, Dropbox sign-in/backup/sync, catalog export and delete,
 // a catalog image from the gallery.
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -49,6 +50,7 @@ namespace MyMediaCatalogXamarin.Tests
             var text = Run(Temp("job-lookup-"), Temp("job-dbx-"), AddCatalog.Concat(new object[]
             {
                 "tap Music",
+                "search 3",                          // the search button before any text restores the list
                 "tap Add", "Local Lookup", "Search by Keyword", "harbor",
                 "show",
                 "menu Catalogs", "tap Music",        // leaves the pick list (see the report: saving from it keeps its title)
@@ -88,23 +90,34 @@ namespace MyMediaCatalogXamarin.Tests
                 int i = Array.FindIndex(lines, l => l.Contains("[label] Sync Database On Startup"));
                 return "toggle " + lines.Skip(i).First(l => l.Contains("[switch]")).Trim().Split('.')[0];
             }
-            var first = Run(data, dropbox,
-                "OK",                                // the first start's message
-                "menu Settings",
-                "tap Sign In",
-                "show",
-                (Func<string>)(() => $"go https://localhost/dropbox-redirect?state={State()}&code=abc"),
-                "",                                  // OK on the login alert
-                "tap Backup", "Cloud",
-                "",                                  // OK on the backup alert
-                "show",
-                (Func<string>)Switch,
-                "show");
-            Assert.Contains("[web view] ", first);
-            Assert.Contains("Dropbox Login Successful!", first);
-            Assert.Contains("Database Backup Complete to Dropbox!", first);
-            Assert.Matches(@"Sync Database On Startup\s*\n\s*\d+\. \[switch\] on", LastShow(first));
-            Assert.DoesNotContain("[alert]", Run(data, dropbox, "show"));   // the backup just made is not newer
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("en-US");
+            try
+            {
+                var first = Run(data, dropbox,
+                    "OK",                                // the first start's message
+                    "menu Settings",
+                    "tap Sign In",
+                    "show",
+                    (Func<string>)(() => $"go https://localhost/dropbox-redirect?state={State()}&code=abc"),
+                    "",                                  // OK on the login alert
+                    "tap Backup", "Cloud",
+                    "",                                  // OK on the backup alert
+                    "show",
+                    (Func<string>)Switch,
+                    "show");
+                Assert.Contains("[web view] ", first);
+                Assert.Contains("Dropbox Login Successful!", first);
+                Assert.Contains("Database Backup Complete to Dropbox!", first);
+                Assert.Matches(@"Sync Database On Startup\s*\n\s*\d+\. \[switch\] on", LastShow(first));
+                CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");   // the region changed
+                Assert.DoesNotContain("[alert]", Run(data, dropbox, "show"));   // the backup just made is not newer
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
             var backups = Directory.GetFiles(dropbox, "*", SearchOption.AllDirectories);
             Assert.NotEmpty(backups);
             foreach (var f in backups)

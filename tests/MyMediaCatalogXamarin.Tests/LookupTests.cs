@@ -77,6 +77,12 @@ namespace MyMediaCatalogXamarin.Tests
             Assert.True(string.IsNullOrEmpty(book.notes));
             var full = Assert.Single(await Find(1, book.barcode, SearchType.Upc));
             Assert.Equal(("M. L. Carter", Base + "/detail/077777000014", "Twelve stories set in one fishing town."), (full.author, full.url, full.notes));
+
+            // A record whose maps capture no url has no detail page to follow up.
+            var upc = StartupPhoneHome.Response.LookupServices[1].UpcServiceUrl;
+            var noUrl = new LookupService { UpcServiceUrl = new ServiceUrl { Url = upc.Url, FollowupRegexFieldMaps = upc.FollowupRegexFieldMaps,
+                RegexFieldMaps = { new RegexFieldMap { Regex = "\"upc\":\"(.*?)\",\"title\":\"(.*?)\"", FieldNames = { "barcode", "title" } } } } };
+            Assert.Equal("Tales from the Harbor", Assert.Single(await GatherDetails2(book.barcode, SearchType.Upc, noUrl)).title);
         }
     }
 }

@@ -40,10 +40,10 @@ namespace MyMediaCatalogXamarin.Backend
                     {
                         if (progressBar != null)
                         {
+                            progressBarThread = true;
                             _ = Task.Run(async () =>
                             {
                                 var prevPos = -1.00;
-                                progressBarThread = true;
                                 while (progressBarThread)
                                 {
                                     var position = fileStream.Position;
@@ -100,10 +100,10 @@ namespace MyMediaCatalogXamarin.Backend
                         {
                             if (progressBar != null)
                             {
+                                progressBarThread = true;
                                 _ = Task.Run(async () =>
                                 {
                                     var prevPos = -1.00;
-                                    progressBarThread = true;
                                     while (progressBarThread)
                                     {
                                         var length = metadata.Response.Size;

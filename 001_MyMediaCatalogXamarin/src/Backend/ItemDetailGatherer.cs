@@ -95,6 +95,9 @@ namespace MyMediaCatalogXamarin.Backend
 				var count = 0;
 				foreach (var rfm in lookupUrl.RegexFieldMaps)
 				{
+					// Once the limit is reached, later maps add no more records.
+					if (lookupUrl.MaxResultsToParse != null && count >= lookupUrl.MaxResultsToParse)
+						break;
 					// Every match of every map becomes its own record.
 					foreach (Match m in Regex.Matches(jsonResponse, rfm.Regex, RegexOptions.Singleline))
 					{
@@ -120,8 +123,8 @@ namespace MyMediaCatalogXamarin.Backend
 
 						retval.Add(dbMedia);
 
-						// count grows only when a limit is set, and break leaves just the current
-						// map's match loop.
+						// count grows only when a limit is set; break leaves the current map's match
+						// loop, and the check above skips the remaining maps.
 						if (lookupUrl.MaxResultsToParse != null)
 						{
 							count += 1;
@@ -138,6 +141,9 @@ namespace MyMediaCatalogXamarin.Backend
 			{
 				foreach (var media in retval)
 				{
+					// A record with no captured url has no detail page to fetch.
+					if (String.IsNullOrWhiteSpace(media.url))
+						continue;
 					var detailJsonResponse = await HttpHelpers.GetJsonResponse(media.url);
 					foreach (var rfm in lookupUrl.FollowupRegexFieldMaps)
 					{

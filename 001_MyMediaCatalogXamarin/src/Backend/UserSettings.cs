@@ -9,6 +9,7 @@
 using MyMediaCatalogXamarin.Themes;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 
@@ -54,7 +55,7 @@ namespace MyMediaCatalogXamarin.Backend
             { Identifiers.ScanSource, LookupServiceAskMeTag },
             { Identifiers.DropboxApiToken, "" },
             { Identifiers.DropboxLatestContentHash, "" },
-            { Identifiers.DropboxBackupFileTimestamp, DateTime.MinValue.ToString() },
+            { Identifiers.DropboxBackupFileTimestamp, DateTime.MinValue.ToString("o") },
             { Identifiers.DropboxCheckForUpdatesOnStart, false.ToString() },
             { Identifiers.DropboxRefreshToken, "" },
             { Identifiers.DropboxUserId, "" },
@@ -63,7 +64,7 @@ namespace MyMediaCatalogXamarin.Backend
             { Identifiers.ScanCountTotalAllTime, "0" },
             { Identifiers.PaidScansRemaining, "0" },
             { Identifiers.PaidScansExpirationTimestamp, DateTime.MinValue.ToString() },
-            { Identifiers.DatabaseLastUpdateTimestamp, DateTime.MinValue.ToString() },
+            { Identifiers.DatabaseLastUpdateTimestamp, DateTime.MinValue.ToString("o") },
             { Identifiers.LastDisplayedStartupMessageId, "0" },
             { Identifiers.ColorTheme, ThemeEnum.Default.ToString() },
             { Identifiers.ContinuousScan, false.ToString() },
@@ -74,10 +75,10 @@ namespace MyMediaCatalogXamarin.Backend
         public static string DropboxApiToken { get => Get(Identifiers.DropboxApiToken); set => Set(Identifiers.DropboxApiToken, value); }
         public static string DropboxLatestContentHash { get => Get(Identifiers.DropboxLatestContentHash); set => Set(Identifiers.DropboxLatestContentHash, value); }
         /// <summary>
-        /// The value is saved with DateTime.ToString and read back with DateTime.Parse, so the
-        /// stored text must be in a form Parse accepts.
+        /// The value is saved in the round-trip ("o") form and read back with DateTime.Parse, so it
+        /// keeps its precision and kind and reads the same in any culture.
         /// </summary>
-        public static DateTime DropboxBackupFileTimestamp { get => DateTime.Parse(Get(Identifiers.DropboxBackupFileTimestamp)); set => Set(Identifiers.DropboxBackupFileTimestamp, value.ToString()); }
+        public static DateTime DropboxBackupFileTimestamp { get => DateTime.Parse(Get(Identifiers.DropboxBackupFileTimestamp), null, DateTimeStyles.RoundtripKind); set => Set(Identifiers.DropboxBackupFileTimestamp, value.ToString("o")); }
         public static bool DropboxCheckForUpdatesOnStart { get => bool.Parse(Get(Identifiers.DropboxCheckForUpdatesOnStart)); set => Set(Identifiers.DropboxCheckForUpdatesOnStart, value.ToString()); }
         public static string DropboxRefreshToken { get => Get(Identifiers.DropboxRefreshToken); set => Set(Identifiers.DropboxRefreshToken, value); }
         public static string DropboxUserId { get => Get(Identifiers.DropboxUserId); set => Set(Identifiers.DropboxUserId, value); }
@@ -90,7 +91,7 @@ namespace MyMediaCatalogXamarin.Backend
         public static int ScanCountTotalAllTime { get => int.Parse(Get(Identifiers.ScanCountTotalAllTime)); set => Set(Identifiers.ScanCountTotalAllTime, value.ToString()); }
         public static int PaidScansRemaining { get => int.Parse(Get(Identifiers.PaidScansRemaining)); set => Set(Identifiers.PaidScansRemaining, value.ToString()); }
         public static DateTime PaidScansExpirationTimestamp { get => DateTime.Parse(Get(Identifiers.PaidScansExpirationTimestamp)); set => Set(Identifiers.PaidScansExpirationTimestamp, value.ToString()); }
-        public static DateTime DatabaseLastUpdateTimestamp { get => DateTime.Parse(Get(Identifiers.DatabaseLastUpdateTimestamp)); set => Set(Identifiers.DatabaseLastUpdateTimestamp, value.ToString()); }
+        public static DateTime DatabaseLastUpdateTimestamp { get => DateTime.Parse(Get(Identifiers.DatabaseLastUpdateTimestamp), null, DateTimeStyles.RoundtripKind); set => Set(Identifiers.DatabaseLastUpdateTimestamp, value.ToString("o")); }
         public static long LastDisplayedStartupMessageId { get => long.Parse(Get(Identifiers.LastDisplayedStartupMessageId)); set => Set(Identifiers.LastDisplayedStartupMessageId, value.ToString()); }
         /// <summary>
         /// Stored by the enum member name that ToString produces. Enum.Parse throws

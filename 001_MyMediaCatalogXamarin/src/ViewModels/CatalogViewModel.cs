@@ -98,6 +98,8 @@ namespace MyMediaCatalogXamarin.ViewModels
             }
             catch (Exception)
             {
+                IsEmpty = !Catalogs.Any();
+                await Application.Current.MainPage.DisplayAlert("Error", "Error loading catalogs!", "OK");
             }
             finally
             {

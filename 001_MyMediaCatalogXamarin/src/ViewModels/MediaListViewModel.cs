@@ -115,8 +115,8 @@ namespace MyMediaCatalogXamarin.ViewModels
                 }
 
                 IsBusy = false;
-                // IsBusy is cleared before scrolling, and IsEmpty is recomputed only after a load
-                // completes; a failed load leaves IsEmpty as it was.
+                // IsBusy is cleared before scrolling; a failed load recomputes IsEmpty in the catch
+                // and reports the error.
                 IsEmpty = !MediaItems.Any();
 
                 if (lastAdded != null) {
@@ -127,6 +127,8 @@ namespace MyMediaCatalogXamarin.ViewModels
             catch (Exception)
             {
                 IsBusy = false;
+                IsEmpty = !MediaItems.Any();
+                await Application.Current.MainPage.DisplayAlert("Error", "Error loading items!", "OK");
             }
             finally{
                 // Clearing the target in finally means each message causes at most one scroll,

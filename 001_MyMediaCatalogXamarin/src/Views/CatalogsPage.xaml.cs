@@ -78,6 +78,8 @@ namespace MyMediaCatalogXamarin.Views
                 await db.InsertCatalogAsync(catalogName);
             }
 
+            UserSettings.DatabaseLastUpdateTimestamp = DateTime.UtcNow;
+
             // The list is reloaded rather than edited in place, so the new tile comes from what
             // the database now holds.
             await viewModel.ExecuteLoadItemsCommand();
@@ -243,9 +245,11 @@ namespace MyMediaCatalogXamarin.Views
         /// </summary>
         static async Task<byte[]> ExtractImageFromCameraOrGalleryPhoto(MediaFile cameraPicture)
         {
+            using (cameraPicture)
+            using (var rotated = cameraPicture.GetStreamWithImageRotatedForExternalStorage())
             using (var ms = new MemoryStream())
             {
-                await cameraPicture.GetStreamWithImageRotatedForExternalStorage().CopyToAsync(ms);
+                await rotated.CopyToAsync(ms);
                 return ms.ToArray();
             }
         }

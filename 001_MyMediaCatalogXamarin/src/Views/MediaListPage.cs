@@ -486,7 +486,7 @@ namespace MyMediaCatalogXamarin.Views
         {
             // Covers the 1 to 3 character queries that typing alone does not search, so short
             // terms run only on an explicit search.
-            if (searchBar.Text.Length <= 3)
+            if ((searchBar.Text?.Length ?? 0) <= 3)
             {
                 await DoSearch(searchBar.Text);
             }

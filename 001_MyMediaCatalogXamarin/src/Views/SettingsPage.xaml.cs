@@ -6,7 +6,7 @@
  * test-opens it, and only then copies it over the live file. Cloud transfers go through
  * DropboxUtilities and save the returned content hash and server timestamp in UserSettings. The
  * PleaseWait and ProgressBar setters toggle overlay views, and a StartAction given to the
- * constructor runs a cloud restore or backup when the page appears.
+ * constructor runs a cloud restore or backup when the page first appears.
  */
 using Dropbox.Api;
 using Dropbox.Api.Files;
@@ -43,8 +43,8 @@ namespace MyMediaCatalogXamarin.Views
         /// </summary>
         public ObservableCollection<PickerOption> ColorThemes;
         /// <summary>
-        /// Optional action requested by whoever opened the page, read in OnAppearing. Null means
-        /// the page only shows settings.
+        /// Optional action requested by whoever opened the page, read and cleared in OnAppearing.
+        /// Null means the page only shows settings.
         /// </summary>
         StartActions? StartAction { get; set; } = null;
 
@@ -117,14 +117,16 @@ namespace MyMediaCatalogXamarin.Views
         /// </summary>
         protected override async void OnAppearing()
         {
-            // Restore is checked first, so at most one of the two cloud actions runs per
-            // appearance.
+            // Restore is checked first, so at most one of the two cloud actions runs, and the
+            // action is cleared so it runs on the first appearance only.
             if(StartAction == StartActions.Restore)
             {
+                StartAction = null;
                 await CloudRestore();
             }
             else if(StartAction == StartActions.Backup)
             {
+                StartAction = null;
                 await CloudBackup();
             }
         }
@@ -679,14 +681,16 @@ namespace MyMediaCatalogXamarin.Views
                     await Browser.OpenAsync(authorizeUri.AbsoluteUri);
 
                     // Waits until the platform service delivers the authorization code. A blank
-                    // result skips the token exchange.
+                    // result skips the token exchange and the success message.
                     var dropboxCodeResult = await DependencyService.Get<IDropboxUWP>().GetDropboxCode();
 
                     if (!string.IsNullOrWhiteSpace(dropboxCodeResult))
+                    {
                         await DropboxAuthorization.Stage2FlowAsync(dropboxCodeResult, pkce, redirectUri);
 
-                    PleaseWait = false;
-                    await DisplayAlert("Dropbox Login", $"Dropbox Login Successful!", "OK");
+                        PleaseWait = false;
+                        await DisplayAlert("Dropbox Login", $"Dropbox Login Successful!", "OK");
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -720,22 +724,27 @@ namespace MyMediaCatalogXamarin.Views
                 {
                     if (e.Url.StartsWith(Constants.DropBoxRedirectUri, StringComparison.OrdinalIgnoreCase))
                         {
+                        // Canceling before the first await stops the WebView from loading the
+                        // redirect URI.
+                        e.Cancel = true;
                         try 
                         { 
                         Uri u = new Uri(e.Url);
                         // State is checked before the code. On a mismatch, the return still runs
-                        // the finally, which cancels the navigation and pops the page without
-                        // exchanging a code.
+                        // the finally, which pops the page without exchanging a code.
                         var code = HttpUtility.ParseQueryString(u.Query).Get("state");
                         if (code != oauth2State)
                             return;
 
+                            // A redirect with no code (access denied) pops the page with no message.
                             code = HttpUtility.ParseQueryString(u.Query).Get("code");
                             if (!string.IsNullOrWhiteSpace(code))
+                            {
                                 await DropboxAuthorization.Stage2FlowAsync(code, pkce, Constants.DropBoxRedirectUri);
 
 
-                            await DisplayAlert("Dropbox Login", $"Dropbox Login Successful!", "OK");
+                                await DisplayAlert("Dropbox Login", $"Dropbox Login Successful!", "OK");
+                            }
                         }
                         catch (Exception ex)
                         {
@@ -743,9 +752,7 @@ namespace MyMediaCatalogXamarin.Views
                         }
                         finally
                         {
-                            // Canceling stops the WebView from loading the redirect URI, and
-                            // popping returns to the settings page on success and failure alike.
-                            e.Cancel = true;
+                            // Popping returns to the settings page on success and failure alike.
                             await Navigation.PopAsync();
                         }
                     }
