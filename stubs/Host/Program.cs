@@ -1,7 +1,7 @@
 /*
  * Stand-in for the Android activity that starts the app: a text program that creates the real App,
- * runs its start and then reads typed commands, one a line, until end of input (see README / PLAN
- * "Host commands"): show, tap N|TEXT, type N TEXT, search [N], toggle N, pick N TEXT, menu TEXT,
+ * runs its start and then reads typed commands, one a line, until end of input (see README):
+ * show, tap N|TEXT, type N TEXT, search [N], toggle N, pick N TEXT, menu TEXT,
  * back, go URL, quit. After each command it pumps the UI queue.
  */
 using System;

@@ -1,5 +1,5 @@
-// Runs the text host on typed scripts (HostScript) against the lookup server, one test per job
-// path of PLAN.md "The jobs": start and menu, keyword and UPC lookups, Dropbox sign-in/backup/sync, catalog export and delete,
+// Runs the text host on typed scripts (HostScript) against the lookup server, one test per path
+// a user takes: start and menu, keyword and UPC lookups, Dropbox sign-in/backup/sync, catalog export and delete,
 // a catalog image from the gallery.
 using System;
 using System.Globalization;
@@ -53,7 +53,7 @@ namespace MyMediaCatalogXamarin.Tests
                 "search 3",                          // the search button before any text restores the list
                 "tap Add", "Local Lookup", "Search by Keyword", "harbor",
                 "show",
-                "menu Catalogs", "tap Music",        // leaves the pick list (see the report: saving from it keeps its title)
+                "menu Catalogs", "tap Music",        // leaves the pick list (saving from it keeps its title)
                 "tap Add", "Local Lookup", "Search By UPC/Barcode", "077777000052",
                 "show",
                 "tap Save",
