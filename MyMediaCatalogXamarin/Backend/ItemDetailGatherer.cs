@@ -1,6 +1,6 @@
 /*
  * Looks up media items by barcode or keyword through a configured LookupService and turns the raw
- * response text into Media records. GatherDetails2 fills in the service's URL template, fetches it
+ * response text into Media records. GatherDetails fills in the service's URL template, fetches it
  * with HttpHelpers, and applies each regex field map, copying capture groups into fields through
  * MapMediaField. Single-result services yield one record; otherwise there is one record per match.
  * SetDisplayNameAndMediaType then cleans the title and settles the media type and display name. An
@@ -17,7 +17,7 @@ namespace MyMediaCatalogXamarin.Backend
     public static class ItemDetailGatherer
     {
         public enum SearchType { Upc, Keyword}
-		public static async Task<List<CollectionKeeperProDatabase.Media>> GatherDetails2(string upcOrKeyword, SearchType searchType, LookupService lookupService, string itemTypeDisplayTitle = null)
+		public static async Task<List<CollectionKeeperProDatabase.Media>> GatherDetails(string upcOrKeyword, SearchType searchType, LookupService lookupService, string itemTypeDisplayTitle = null)
 		{
 			ServiceUrl lookupUrl;
 			if (searchType == SearchType.Upc)

@@ -266,7 +266,7 @@ namespace MyMediaCatalogXamarin.Views
                 // clears it.
                 _viewModel.PleaseWait = true;
 
-                var searchResults = await ItemDetailGatherer.GatherDetails2(barcode, ItemDetailGatherer.SearchType.Upc, lookupService, null);
+                var searchResults = await ItemDetailGatherer.GatherDetails(barcode, ItemDetailGatherer.SearchType.Upc, lookupService, null);
 
                 // Only the first hit is used; extra hits from a barcode lookup are ignored.
                 var result = searchResults.FirstOrDefault();
@@ -364,7 +364,7 @@ namespace MyMediaCatalogXamarin.Views
                 List<Backend.CollectionKeeperProDatabase.Media> searchResults = null;
                 // Keywords are trimmed and URL-encoded before the lookup, e.g. "star wars" becomes
                 // "star+wars".
-                searchResults = await ItemDetailGatherer.GatherDetails2(System.Web.HttpUtility.UrlEncode(keyword.Trim()), ItemDetailGatherer.SearchType.Keyword, lookupService, itemTypeDisplayTitle);
+                searchResults = await ItemDetailGatherer.GatherDetails(System.Web.HttpUtility.UrlEncode(keyword.Trim()), ItemDetailGatherer.SearchType.Keyword, lookupService, itemTypeDisplayTitle);
 
                 if (searchResults == null || !searchResults.Any())
                 {

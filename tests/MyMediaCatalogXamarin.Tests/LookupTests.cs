@@ -20,7 +20,7 @@ namespace MyMediaCatalogXamarin.Tests
         }
 
         static Task<List<CollectionKeeperProDatabase.Media>> Find(int service, string what, SearchType how, string type = null) =>
-            GatherDetails2(what, how, StartupPhoneHome.Response.LookupServices[service], type);
+            GatherDetails(what, how, StartupPhoneHome.Response.LookupServices[service], type);
 
         [Fact]
         public async Task StartParsesEmbeddedStackThenTakesServedOne()
@@ -82,7 +82,7 @@ namespace MyMediaCatalogXamarin.Tests
             var upc = StartupPhoneHome.Response.LookupServices[1].UpcServiceUrl;
             var noUrl = new LookupService { UpcServiceUrl = new ServiceUrl { Url = upc.Url, FollowupRegexFieldMaps = upc.FollowupRegexFieldMaps,
                 RegexFieldMaps = { new RegexFieldMap { Regex = "\"upc\":\"(.*?)\",\"title\":\"(.*?)\"", FieldNames = { "barcode", "title" } } } } };
-            Assert.Equal("Tales from the Harbor", Assert.Single(await GatherDetails2(book.barcode, SearchType.Upc, noUrl)).title);
+            Assert.Equal("Tales from the Harbor", Assert.Single(await GatherDetails(book.barcode, SearchType.Upc, noUrl)).title);
         }
     }
 }
