@@ -526,7 +526,7 @@ namespace MyMediaCatalogXamarin.Views
             if (lookupServices.Count == 1)
                 return lookupServices.FirstOrDefault();
 
-            if (UserSettings.ScanSource != "askme")
+            if (UserSettings.ScanSource != UserSettings.LookupServiceAskMeTag)
                 return lookupServices.Where(x => x.ServiceShortName == Backend.UserSettings.ScanSource).FirstOrDefault()
                             ?? Backend.StartupPhoneHome.Response.LookupServices.FirstOrDefault();
 

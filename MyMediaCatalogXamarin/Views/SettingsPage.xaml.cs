@@ -86,7 +86,7 @@ namespace MyMediaCatalogXamarin.Views
             UpcDatabaseOverrideOptions = new ObservableCollection<PickerOption>(StartupPhoneHome.Response.LookupServices.Select(x => new PickerOption { Text = x.ServiceName, Tag = x.ServiceShortName }));
             // Inserted at index 0 so it is listed first and also serves as the fallback selection
             // below.
-            UpcDatabaseOverrideOptions.Insert(0, new PickerOption { Text = "Ask Me Every Time", Tag = "askme" });
+            UpcDatabaseOverrideOptions.Insert(0, new PickerOption { Text = "Ask Me Every Time", Tag = UserSettings.LookupServiceAskMeTag });
             DatabaseOverride.ItemsSource = UpcDatabaseOverrideOptions;
             // Selects the option whose Tag equals the stored ScanSource. If no option has that
             // tag, the first item ("Ask Me Every Time") is selected instead.
@@ -191,7 +191,7 @@ namespace MyMediaCatalogXamarin.Views
             // when ImportCsv is called.
             switch (Device.RuntimePlatform)
             {
-                case "UWP":
+                case Device.UWP:
                     // The UWP service returns the whole file as a string. It is re-encoded as
                     // UTF-8 bytes so a StreamReader can read it like the phone branch.
                     var csvFileContent = await DependencyService.Get<IFileManagerUWP>().LoadFileAsString(".csv");
@@ -255,7 +255,7 @@ namespace MyMediaCatalogXamarin.Views
                     case "Local":
                         switch (Device.RuntimePlatform)
                         {
-                            case "UWP":
+                            case Device.UWP:
                                 PleaseWait = true;
                                 // On UWP the zip is first built in internal storage. The platform
                                 // service then copies that named file to an outside location, and
@@ -352,7 +352,7 @@ namespace MyMediaCatalogXamarin.Views
                     case "Local":
                         switch (Device.RuntimePlatform)
                         {
-                            case "UWP":
+                            case Device.UWP:
                                 // The UWP service copies the chosen backup into internal storage
                                 // and returns its file name, or null if the user canceled.
                                 string tempFileName = await DependencyService.Get<IFileManagerUWP>().CopyBackupFileFromExternalLocation();
