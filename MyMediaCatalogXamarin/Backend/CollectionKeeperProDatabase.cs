@@ -186,7 +186,7 @@ namespace MyMediaCatalogXamarin.Backend
             // The text matches literally: LIKE wildcards in it are escaped.
             var pattern = "%" + searchFor.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%";
             var where = "(" + string.Join(" OR ", columns.Select(c => c + " LIKE ? ESCAPE '\\'")) + ")";
-            args.AddRange(columns.Select(c => (object)pattern));
+            args.AddRange(columns.Select(c => pattern));
             if (catalogId != null)
             {
                 where += " AND cm.catalog_id = ?";

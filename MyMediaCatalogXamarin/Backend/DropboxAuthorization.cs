@@ -134,9 +134,7 @@ namespace MyMediaCatalogXamarin.Backend
         }
         public static DropboxClient AuthorizedDropboxClient()
         {
-            String refreshToken = UserSettings.DropboxRefreshToken;
-
-            return new DropboxClient(refreshToken, Constants.DropBoxAppKey, _dropboxClientConfig);
+            return new DropboxClient(UserSettings.DropboxRefreshToken, Constants.DropBoxAppKey, _dropboxClientConfig);
         }
         public static void ClearTokensInSettings()
         {

@@ -50,7 +50,7 @@ namespace MyMediaCatalogXamarin.Backend
                                     var length = fileStream.Length;
                                     // Gives the fraction of the file the SDK has read so far; for
                                     // example, 3 MB of 12 MB gives 0.25.
-                                    var pos = (double)position / (double)length;
+                                    var pos = (double)position / length;
 
                                     // The bar is animated, over 200 ms, only when the fraction has
                                     // changed since the last tick.
@@ -109,7 +109,7 @@ namespace MyMediaCatalogXamarin.Backend
                                         var length = metadata.Response.Size;
                                         // Progress is the bytes written locally divided by the
                                         // size Dropbox reports for the file.
-                                        var pos = (double)localFile.Position / (double)length;
+                                        var pos = (double)localFile.Position / length;
 
                                         if (pos != prevPos)
                                             await progressBar.ProgressTo(pos, 200, Easing.Linear);

@@ -57,9 +57,9 @@ namespace MyMediaCatalogXamarin.Views
 
             // Choosing the item already shown matches neither branch, so nothing changes and the
             // menu stays open.
-            if ((! (page is null)) && Detail != page)
+            if (page != null && Detail != page)
             {
-                Detail = (Page)page;
+                Detail = page;
 
                 if (Device.RuntimePlatform == Device.Android)
                     await System.Threading.Tasks.Task.Delay(100); //only adding Delay seems to make Android menu update happen first

@@ -196,7 +196,7 @@ namespace MyMediaCatalogXamarin.Views
                 // cancelling that sheet ends the add.
                 case ADD_OPTION_KEYWORD:
                     // get keywords and search (if found return, else ask to add more)
-                    var itemTypeDisplayTitle = default(string);
+                    string itemTypeDisplayTitle = null;
                     if (lookupService?.KeywordServiceUrl.ItemTypeIdentifiers?.Any() == true)
                     {
                         itemTypeDisplayTitle = await DisplayActionSheet("Search Keyword", "Cancel", null, lookupService.KeywordServiceUrl.ItemTypeIdentifiers.Select(x => x.TypeDisplayTitle).ToArray());
@@ -361,10 +361,9 @@ namespace MyMediaCatalogXamarin.Views
                 _viewModel.PleaseWait = true;
 
                 //encode the keyword for the search
-                List<Backend.CollectionKeeperProDatabase.Media> searchResults = null;
                 // Keywords are trimmed and URL-encoded before the lookup, e.g. "star wars" becomes
                 // "star+wars".
-                searchResults = await ItemDetailGatherer.GatherDetails(System.Web.HttpUtility.UrlEncode(keyword.Trim()), ItemDetailGatherer.SearchType.Keyword, lookupService, itemTypeDisplayTitle);
+                var searchResults = await ItemDetailGatherer.GatherDetails(System.Web.HttpUtility.UrlEncode(keyword.Trim()), ItemDetailGatherer.SearchType.Keyword, lookupService, itemTypeDisplayTitle);
 
                 if (searchResults == null || !searchResults.Any())
                 {

@@ -510,7 +510,7 @@ namespace MyMediaCatalogXamarin.Views
         /// </summary>
         private void ContentPage_Appearing(object sender, EventArgs e)
         {
-            DatabaseOverride.SelectedItem = UpcDatabaseOverrideOptions.Where(x => x.Tag == UserSettings.ScanSource.ToString()).FirstOrDefault();
+            DatabaseOverride.SelectedItem = UpcDatabaseOverrideOptions.Where(x => x.Tag == UserSettings.ScanSource).FirstOrDefault();
         }
 
         /// <summary>
