@@ -30,7 +30,7 @@ namespace MyMediaCatalogXamarin.Backend
                 throw new Exception("No Dropbox API Token saved! Please log in to Dropbox via the Settings page.");
 
             // Captured by the polling lambda; the finally block sets it to false to end the loop.
-            var progressBarThread = false;
+            var pollProgress = false;
             try
             {
 
@@ -40,11 +40,11 @@ namespace MyMediaCatalogXamarin.Backend
                     {
                         if (progressBar != null)
                         {
-                            progressBarThread = true;
+                            pollProgress = true;
                             _ = Task.Run(async () =>
                             {
                                 var prevPos = -1.00;
-                                while (progressBarThread)
+                                while (pollProgress)
                                 {
                                     var position = fileStream.Position;
                                     var length = fileStream.Length;
@@ -77,7 +77,7 @@ namespace MyMediaCatalogXamarin.Backend
             }
             finally
             {
-                progressBarThread = false;
+                pollProgress = false;
             }
         }
         public static async Task<FileMetadata> DownloadFile(string remoteFileName, string localFilePath, ProgressBar progressBar = null)
@@ -85,7 +85,7 @@ namespace MyMediaCatalogXamarin.Backend
             if (String.IsNullOrWhiteSpace(UserSettings.DropboxApiToken))
                 throw new Exception("No Dropbox API Token saved! Please log in to Dropbox via the Settings page.");
 
-            var progressBarThread = false;
+            var pollProgress = false;
             try
             {
 
@@ -100,11 +100,11 @@ namespace MyMediaCatalogXamarin.Backend
                         {
                             if (progressBar != null)
                             {
-                                progressBarThread = true;
+                                pollProgress = true;
                                 _ = Task.Run(async () =>
                                 {
                                     var prevPos = -1.00;
-                                    while (progressBarThread)
+                                    while (pollProgress)
                                     {
                                         var length = metadata.Response.Size;
                                         // Progress is the bytes written locally divided by the
@@ -141,7 +141,7 @@ namespace MyMediaCatalogXamarin.Backend
             }
             finally
             {
-                progressBarThread = false;
+                pollProgress = false;
             }
         }
         public static async Task<DateTime> GetFileModifiedTime(string remoteFileName)

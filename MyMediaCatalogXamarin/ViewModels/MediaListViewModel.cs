@@ -98,7 +98,7 @@ namespace MyMediaCatalogXamarin.ViewModels
             {
                 MediaItems.Clear();
 
-                Media lastAdded = null;
+                Media scrollTarget = null;
 
                 using (CollectionKeeperProDatabase db = new CollectionKeeperProDatabase())
                 {
@@ -109,7 +109,7 @@ namespace MyMediaCatalogXamarin.ViewModels
                         Media n = new Media(m, m.catalog_id);
                         MediaItems.Add(n);
                         if (n.MediaId == ScrollToAfterLoading?.MediaId) {
-                            lastAdded = n;
+                            scrollTarget = n;
                         }
                     }
                 }
@@ -119,10 +119,10 @@ namespace MyMediaCatalogXamarin.ViewModels
                 // and reports the error.
                 IsEmpty = !MediaItems.Any();
 
-                if (lastAdded != null) {
-                    View?.ScrollTo(lastAdded, animate: false);
+                if (scrollTarget != null) {
+                    View?.ScrollTo(scrollTarget, animate: false);
                 }
-                lastAdded = null;
+                scrollTarget = null;
             }
             catch (Exception)
             {

@@ -96,9 +96,9 @@ namespace MyMediaCatalogXamarin.Views
                     // Stores the item just above the selected one for scrolling back after reload,
                     // e.g. a tap on index 5 stores index 4; index 0 stores nothing, and any
                     // failure here is ignored so navigation still happens.
-                    var indexof = _viewModel.MediaItems.IndexOf(selectedItem);
-                    if (indexof > 0)
-                        _viewModel.ScrollToAfterLoading = _viewModel.MediaItems[indexof - 1];
+                    var index = _viewModel.MediaItems.IndexOf(selectedItem);
+                    if (index > 0)
+                        _viewModel.ScrollToAfterLoading = _viewModel.MediaItems[index - 1];
                 }
                 catch (Exception)
                 { }
@@ -246,11 +246,11 @@ namespace MyMediaCatalogXamarin.Views
         /// <summary>
         /// Looks up one barcode and either opens the found item or, in continuous mode, saves it
         /// straight to the database. fallbackSearchResult is a keyword result to use when the UPC
-        /// follow-up finds nothing; continousScanHow is the add option to repeat, or null for a
+        /// follow-up finds nothing; continuousScanHow is the add option to repeat, or null for a
         /// single lookup.
         /// </summary>
         private async void GatherBarcodeData(string rawBarcode, LookupService lookupService, Backend.CollectionKeeperProDatabase.Media fallbackSearchResult = null,
-            string continousScanHow = null)
+            string continuousScanHow = null)
         {
             // Can't add if not in a catalog
             if (_viewModel.CatalogId == null)
@@ -280,18 +280,18 @@ namespace MyMediaCatalogXamarin.Views
                 {
                     // A single lookup just reports the miss, while continuous mode asks whether to
                     // go on with the same add option.
-                    if (continousScanHow == null)
+                    if (continuousScanHow == null)
                     {
                         await DisplayAlert("No Results", "No items found!", "OK");
                     }
                     else
                     {
                         // Keep on scan
-                        var continu = await DisplayAlert("No Results", $"No results found for UPC [{rawBarcode}].  Add another?", "Yes", "No");
-                        if (continu)
+                        var addAnother = await DisplayAlert("No Results", $"No results found for UPC [{rawBarcode}].  Add another?", "Yes", "No");
+                        if (addAnother)
                         {
                             // Keep on scan
-                            AddItem(lookupService, continousScanHow);
+                            AddItem(lookupService, continuousScanHow);
                         }
                     }
                 }
@@ -302,8 +302,8 @@ namespace MyMediaCatalogXamarin.Views
                         IncrementScanCounter();
                     var newMediaItem = new Models.Media(result, _viewModel.CatalogId);
 
-                    // If continous scan, add the item and prompt to continue, otherwise open a detail page
-                    if (continousScanHow == null)
+                    // If continuous scan, add the item and prompt to continue, otherwise open a detail page
+                    if (continuousScanHow == null)
                     {
                         await Navigation.PushAsync(new MediaDetailPage(
                             new MediaDetailViewModel(newMediaItem, _viewModel.CatalogId, true)));
@@ -326,11 +326,11 @@ namespace MyMediaCatalogXamarin.Views
 
                         _viewModel.IsBusy = true;
 
-                        var doit = await DisplayAlert("Scan Successful", $"Added Item [{result.display_name}].  Add another?", "Yes", "No");
-                        if (doit)
+                        var addAnother = await DisplayAlert("Scan Successful", $"Added Item [{result.display_name}].  Add another?", "Yes", "No");
+                        if (addAnother)
                         {
                             // Keep on scan
-                            AddItem(lookupService, continousScanHow);
+                            AddItem(lookupService, continuousScanHow);
                         }
                     }
                 }

@@ -165,15 +165,15 @@ namespace MyMediaCatalogXamarin.Views
 
             // Arguments are: no placeholder, maxLength -1 (no limit), no keyboard override, and
             // the current name as the initial value.
-            string ret = await DisplayPromptAsync("New Field Name", $"New custom field name?", "OK", "Cancel", null, -1, null, fieldToModify);
+            string newFieldName = await DisplayPromptAsync("New Field Name", $"New custom field name?", "OK", "Cancel", null, -1, null, fieldToModify);
 
             // Cancel and an all-blank entry both return here, so a field can't be renamed to empty
             // text.
-            if (string.IsNullOrWhiteSpace(ret))
+            if (string.IsNullOrWhiteSpace(newFieldName))
                 return;
 
             using (var db = new CollectionKeeperProDatabase())
-                await db.SetCustomFieldNameAsync(dbRecord.field_id, ret);
+                await db.SetCustomFieldNameAsync(dbRecord.field_id, newFieldName);
 
             // Marks the data as changed, as the import, maintenance and cloud restore paths also
             // do.
@@ -590,11 +590,11 @@ namespace MyMediaCatalogXamarin.Views
         }
 
         /// <summary>
-        /// Copies the first matching entry to localDestication and stops, so other entries such as
+        /// Copies the first matching entry to localDestination and stops, so other entries such as
         /// AllData.csv are skipped. If no entry matches, nothing is written and the method returns
         /// normally.
         /// </summary>
-        private async Task ExtractCatalogDatabaseFromZipStream(Stream zipStream, string localDestication)
+        private async Task ExtractCatalogDatabaseFromZipStream(Stream zipStream, string localDestination)
         {
             try
             {
@@ -609,7 +609,7 @@ namespace MyMediaCatalogXamarin.Views
                     {
                         using (Stream fileData = entry.Open())
                         {
-                            using (Stream outputFileStream = File.OpenWrite(localDestication))
+                            using (Stream outputFileStream = File.OpenWrite(localDestination))
                             {
                                 await fileData.CopyToAsync(outputFileStream);
                                 // Flushes before returning, so the extracted bytes are written
@@ -732,12 +732,12 @@ namespace MyMediaCatalogXamarin.Views
                         Uri u = new Uri(e.Url);
                         // State is checked before the code. On a mismatch, the return still runs
                         // the finally, which pops the page without exchanging a code.
-                        var code = HttpUtility.ParseQueryString(u.Query).Get("state");
-                        if (code != oauth2State)
+                        var state = HttpUtility.ParseQueryString(u.Query).Get("state");
+                        if (state != oauth2State)
                             return;
 
                             // A redirect with no code (access denied) pops the page with no message.
-                            code = HttpUtility.ParseQueryString(u.Query).Get("code");
+                            var code = HttpUtility.ParseQueryString(u.Query).Get("code");
                             if (!string.IsNullOrWhiteSpace(code))
                             {
                                 await DropboxAuthorization.Stage2FlowAsync(code, pkce, Constants.DropBoxRedirectUri);
