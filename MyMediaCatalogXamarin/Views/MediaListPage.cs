@@ -12,7 +12,6 @@
 using MyMediaCatalogXamarin.Backend;
 using MyMediaCatalogXamarin.ViewModels;
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
